@@ -88,6 +88,7 @@ namespace PelraRa.Main
                 System.Windows.Application.Current.Shutdown();
                 return true;
             }
+            PatchRegedit.SaveFolderPathToRegistry(appFolderPath);
             return false;
         }
         private void UpdatePlayButtonState(bool isRunning)
