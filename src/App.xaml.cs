@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PelraRa.Main
+{
+    public partial class App : Application
+    {
+    }
+}
