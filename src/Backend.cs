@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -147,7 +148,7 @@ namespace PelraRa.Main
                 if (filesToUpdate.TryDequeue(out string relativePath))
                 {
                     string absolutePath = Path.Combine(baseFolderPath, relativePath);
-                    Uri fileUri = new Uri("http://203.0.113.10/client/" + relativePath);
+                    Uri fileUri = new Uri(ConfigurationManager.AppSettings["FileServer"] + "client/" + relativePath);
 
                     bool downloadSuccess = false;
                     int attempts = 0;
@@ -311,7 +312,7 @@ namespace PelraRa.Main
         }
         public async void ServerParsing(object sender, DoWorkEventArgs e)
         {
-            string url = @"http://api.launcher.example/servers/list";
+            string url = ConfigurationManager.AppSettings["ApiServer"] + "servers/list";
             IsActiveServer = false;
             try
             {
@@ -397,7 +398,7 @@ namespace PelraRa.Main
         {
             using (WebClient client = new WebClient())
             {
-                return client.DownloadString("https://api.ipify.org").Trim();
+                return client.DownloadString(ConfigurationManager.AppSettings["IpService"]).Trim();
             }
         }
         private static void SendPostRequest(string ipAddress, StatusPlayer status)
@@ -411,7 +412,7 @@ namespace PelraRa.Main
                     {
                         try
                         {
-                            string status1 = "http://api.launcher.example/launcher/add/" + ipAddress + "?text=False";
+                            string status1 = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=False";
                             var response = new WebClient().UploadString(status1, "POST", "");
                         }
                         catch (Exception ex)
@@ -424,7 +425,7 @@ namespace PelraRa.Main
                     {
                         try
                         {
-                            string status1 = "http://api.launcher.example/launcher/add/" + ipAddress + "?text=True";
+                            string status1 = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=True";
                             var response = new WebClient().UploadString(status1, "POST", "");
                         }
                         catch (Exception ex)
@@ -446,7 +447,7 @@ namespace PelraRa.Main
 
             if (currentLauncherVersion != webLauncherVersion)
             {
-                Uri launcherUri = new Uri("http://203.0.113.10/launcher/" + $"{launcherName}.exe");
+                Uri launcherUri = new Uri(ConfigurationManager.AppSettings["FileServer"] + "launcher/" + $"{launcherName}.exe");
 
                 try
                 {

@@ -3,6 +3,7 @@ using PelraRa.Main.PageVM;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -75,7 +76,7 @@ namespace PelraRa.Main.PageMD
         {
             using (HttpClient httpClient = new HttpClient())
             {
-                string webfile = @"http://203.0.113.10/launcher/version.json";
+                string webfile = ConfigurationManager.AppSettings["FileServer"] + "launcher/version.json";
                 string json = await httpClient.GetStringAsync(webfile);
                 var versionData = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
 
@@ -104,7 +105,7 @@ namespace PelraRa.Main.PageMD
         {
             using (HttpClient httpClient = new HttpClient())
             {
-                string url = "http://203.0.113.10/client/manifest.json";
+                string url = ConfigurationManager.AppSettings["FileServer"] + "client/manifest.json";
                 string json = await httpClient.GetStringAsync(url);
                 var manifestData = JsonConvert.DeserializeObject<Dictionary<string, FileData>>(json);
                 return manifestData;
