@@ -59,7 +59,10 @@ namespace PelraRa.Stubs
             if (path == "client/manifest.json")
                 Send(context, Encoding.UTF8.GetBytes(Manifest()));
             else if (path == "servers/list")
+            {
+                context.Response.ContentType = "application/json; charset=utf-8";
                 SendFile(context, Path.Combine(dataFolder, "servers.json"));
+            }
             else if (path == "ip")
                 Send(context, Encoding.UTF8.GetBytes(context.Request.RemoteEndPoint.Address.ToString()));
             else if (path.StartsWith("launcher/add/") && context.Request.HttpMethod == "POST")
