@@ -116,10 +116,11 @@ namespace PelraRa.Main
         private async Task UpdateClient(ConcurrentQueue<string> filesToUpdate, string baseFolderPath, long totalSize)
         {
             var lockObject = new object();
-            TotalSize = $"{totalSize / 1024 / 1024:F2} MB";
+            TotalSize = $"{totalSize / 1024.0 / 1024:F2} MB";
 
             Stopwatch downloadTimer = new Stopwatch();
             long totalDownloaded = 0;
+            bool downloadFailed = false;
 
             _webClient.DownloadProgressChanged += (s, e) =>
             {
@@ -168,6 +169,8 @@ namespace PelraRa.Main
                             await Task.Delay(2000);
                         }
                     }
+                    if (!downloadSuccess)
+                        downloadFailed = true;
                 }
             }
 
@@ -178,9 +181,9 @@ namespace PelraRa.Main
                 ProgressValue = 100;
             });
 
-            IsUpdated = true;
+            IsUpdated = !downloadFailed;
             VisibleTest = false;
-            GameState = "ИГРАТЬ";
+            GameState = IsUpdated ? "ИГРАТЬ" : "ОБНОВИТЬ";
         }
         private async Task CheckAndUpdateFilesAsync()
         {
@@ -413,7 +416,8 @@ namespace PelraRa.Main
                         try
                         {
                             string status1 = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=False";
-                            var response = new WebClient().UploadString(status1, "POST", "");
+                            using (WebClient client = new WebClient())
+                                client.UploadString(status1, "POST", "");
                         }
                         catch (Exception ex)
                         {
@@ -426,7 +430,8 @@ namespace PelraRa.Main
                         try
                         {
                             string status1 = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=True";
-                            var response = new WebClient().UploadString(status1, "POST", "");
+                            using (WebClient client = new WebClient())
+                                client.UploadString(status1, "POST", "");
                         }
                         catch (Exception ex)
                         {
@@ -451,13 +456,14 @@ namespace PelraRa.Main
 
                 try
                 {
-                    await _webClient.DownloadFileTaskAsync(launcherUri, tempFilePath);
+                    using (WebClient launcherClient = new WebClient())
+                        await launcherClient.DownloadFileTaskAsync(launcherUri, tempFilePath);
 
                     System.Windows.MessageBox.Show($"Файл загружен успешно. Завершение процесса...");
 
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = "cmd.exe";
-                    psi.Arguments = $"/C timeout /t 0 & move /Y \"{tempFilePath}\" \"{Assembly.GetExecutingAssembly().Location}\" & start \"\" \"{Assembly.GetExecutingAssembly().Location}\"";
+                    psi.Arguments = $"/C timeout /t 3 & move /Y \"{tempFilePath}\" \"{Assembly.GetExecutingAssembly().Location}\" & start \"\" \"{Assembly.GetExecutingAssembly().Location}\"";
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = false;
                     Process.Start(psi);

@@ -27,7 +27,9 @@ namespace PelraRa.Main.PageMD
         }
         public static async Task<long> GetFileSizeURL(Uri fileUri)
         {
-            using (var response = await new HttpClient().SendAsync(new HttpRequestMessage(HttpMethod.Head, fileUri)))
+            using (var httpClient = new HttpClient())
+            using (var request = new HttpRequestMessage(HttpMethod.Head, fileUri))
+            using (var response = await httpClient.SendAsync(request))
             {
                 if (response.IsSuccessStatusCode)
                 {
@@ -91,8 +93,11 @@ namespace PelraRa.Main.PageMD
         {
             try
             {
-                Dictionary<string, Server> servers = JsonConvert.DeserializeObject<Dictionary<string, Server>>(new WebClient().DownloadString(url));
-                return servers;
+                using (WebClient client = new WebClient())
+                {
+                    Dictionary<string, Server> servers = JsonConvert.DeserializeObject<Dictionary<string, Server>>(client.DownloadString(url));
+                    return servers;
+                }
             }
             catch (Exception ex)
             {
