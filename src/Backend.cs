@@ -29,7 +29,7 @@ namespace PelraRa.Main
 
         ObservableCollection<Server> _servers = new ObservableCollection<Server>();
         private readonly PageModel pageModel_;
-        private readonly MenuCode menupenis;
+        private readonly MenuCode menuCode;
         private WebClient _webClient = new WebClient();
         public bool IsUpdated { get { return pageModel_.IsUpdated; } set { if (pageModel_.IsUpdated != value) { pageModel_.IsUpdated = value; OnPropertyChanged(nameof(IsUpdated)); } } }
         public bool IsRunning { get { return pageModel_.IsRunning; } set { pageModel_.IsRunning = value; OnPropertyChanged(nameof(IsRunning)); } }
@@ -45,22 +45,22 @@ namespace PelraRa.Main
         public bool IsUpdatedLauncher { get { return pageModel_.IsUpdatedLauncher; } set { pageModel_.IsUpdatedLauncher = value; OnPropertyChanged(nameof(IsUpdatedLauncher)); } }
         public ObservableCollection<Server> Servers { get { return _servers; } set { _servers = value; } }
         public string DownloadSpeed { get { return pageModel_._downloadSpeed; } set { pageModel_._downloadSpeed = value; OnPropertyChanged(nameof(DownloadSpeed)); } }
-        public static bool test = false;
-        public bool VisibleTest { get { return test; } set { test = value; OnPropertyChanged(nameof(VisibleTest)); } }
+        public static bool downloadVisible = false;
+        public bool VisibleTest { get { return downloadVisible; } set { downloadVisible = value; OnPropertyChanged(nameof(VisibleTest)); } }
         public string TotalSize { get { return pageModel_.TotalSize; } set { pageModel_.TotalSize = value; OnPropertyChanged(nameof(TotalSize)); } }
         public bool IsActiveServer { get { return pageModel_.IsActiveServer; } set { pageModel_.IsActiveServer = value; OnPropertyChanged(nameof(IsActiveServer)); } }
         public double ProgressValue { get { return pageModel_._progressValue; } set { pageModel_._progressValue = value; OnPropertyChanged(nameof(ProgressValue)); } }
 
         public ICommand InstallCommand { get; set; }
 
-        BackgroundWorker thepenisworker = new BackgroundWorker();
-        BackgroundWorker thepenisworker1 = new BackgroundWorker();
-        BackgroundWorker thepenisworker2 = new BackgroundWorker();
+        BackgroundWorker launcherWorker = new BackgroundWorker();
+        BackgroundWorker processWorker = new BackgroundWorker();
+        BackgroundWorker serverWorker = new BackgroundWorker();
         BackgroundWorker miniprotect = new BackgroundWorker();
 
-        public Backend(MenuCode penis)
+        public Backend(MenuCode menuCode)
         {
-            this.menupenis = penis;
+            this.menuCode = menuCode;
             pageModel_ = new PageModel();
 
             GameState = "ИГРАТЬ";
@@ -70,12 +70,12 @@ namespace PelraRa.Main
                 InstallCommand = new RelayCommand(InstallAndStartRust);
                 miniprotect.DoWork += MiniProtect;
                 miniprotect.RunWorkerAsync();
-                thepenisworker2.DoWork += ServerParsing;
-                thepenisworker2.RunWorkerAsync();
-                thepenisworker.DoWork += thebackgroundpenis;
-                thepenisworker.RunWorkerAsync();
-                thepenisworker1.DoWork += thepenisbackgroud;
-                thepenisworker1.RunWorkerAsync();
+                serverWorker.DoWork += ServerParsing;
+                serverWorker.RunWorkerAsync();
+                launcherWorker.DoWork += CheckLauncherVersion;
+                launcherWorker.RunWorkerAsync();
+                processWorker.DoWork += WatchProcesses;
+                processWorker.RunWorkerAsync();
             }
         }
 
@@ -342,7 +342,7 @@ namespace PelraRa.Main
             }
         }
 
-        private async void thepenisbackgroud(object sender, DoWorkEventArgs e)
+        private async void WatchProcesses(object sender, DoWorkEventArgs e)
         {
             string processNameToCheck = "RustClient";
             while (true)
@@ -350,14 +350,14 @@ namespace PelraRa.Main
                 string launcherName = "PelraRa";
                 if (IsProcessRunning(launcherName) || IsProcessRunning(processNameToCheck))
                 {
-                    var currentProcesses = Process.GetProcessesByName(launcherName);
-                    var currentProcesses1 = Process.GetProcessesByName(processNameToCheck);
+                    var launcherProcesses = Process.GetProcessesByName(launcherName);
+                    var clientProcesses = Process.GetProcessesByName(processNameToCheck);
 
-                    if (currentProcesses.Length >= 2)
+                    if (launcherProcesses.Length >= 2)
                     {
                         KillProcess(launcherName);
                     }
-                    else if (currentProcesses1.Length >= 2)
+                    else if (clientProcesses.Length >= 2)
                     {
                         KillProcess(processNameToCheck);
                     }
@@ -374,20 +374,20 @@ namespace PelraRa.Main
                 await Task.Delay(2000); 
             }
         }
-        internal static string IpAddres = string.Empty;
+        internal static string IpAddress = string.Empty;
         private async void MiniProtect(object sender, DoWorkEventArgs e)
         {
-            IpAddres = GetExternalIp();
+            IpAddress = GetExternalIp();
             string processNameToCheck = "RustClient";
             while (true)
             {
                 if (IsProcessRunning(processNameToCheck))
                 {
-                    SendPostRequest(IpAddres, StatusPlayer.Online);
+                    SendPostRequest(IpAddress, StatusPlayer.Online);
                 }
                 else
                 {
-                    SendPostRequest(IpAddres, StatusPlayer.Offline);
+                    SendPostRequest(IpAddress, StatusPlayer.Offline);
                 }
                 await Task.Delay(2000);
             }
@@ -415,9 +415,9 @@ namespace PelraRa.Main
                     {
                         try
                         {
-                            string status1 = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=False";
+                            string url = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=False";
                             using (WebClient client = new WebClient())
-                                client.UploadString(status1, "POST", "");
+                                client.UploadString(url, "POST", "");
                         }
                         catch (Exception ex)
                         {
@@ -429,9 +429,9 @@ namespace PelraRa.Main
                     {
                         try
                         {
-                            string status1 = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=True";
+                            string url = ConfigurationManager.AppSettings["ApiServer"] + "launcher/add/" + ipAddress + "?text=True";
                             using (WebClient client = new WebClient())
-                                client.UploadString(status1, "POST", "");
+                                client.UploadString(url, "POST", "");
                         }
                         catch (Exception ex)
                         {
@@ -442,7 +442,7 @@ namespace PelraRa.Main
             }
         }
 
-        private async void thebackgroundpenis(object sender, DoWorkEventArgs e)
+        private async void CheckLauncherVersion(object sender, DoWorkEventArgs e)
         {
             string currentLauncherVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
             string webLauncherVersion = await GetWebFileVersion();
