@@ -82,11 +82,11 @@ namespace PelraRa.Main
         private bool CheckingRust()
         {
             string appFolderPath = AppDomain.CurrentDomain.BaseDirectory;
-            string filePath = System.IO.Path.Combine(appFolderPath, "RustClient.exe");
+            string filePath = Path.Combine(appFolderPath, "RustClient.exe");
             if (!File.Exists(filePath))
             {
-                System.Windows.MessageBox.Show("Поместите лаунчер в папку с игрой!", "Error Starting", MessageBoxButton.OK, MessageBoxImage.Error);
-                System.Windows.Application.Current.Shutdown();
+                MessageBox.Show("Поместите лаунчер в папку с игрой!", "Error Starting", MessageBoxButton.OK, MessageBoxImage.Error);
+                Application.Current.Shutdown();
                 return true;
             }
             PatchRegedit.SaveFolderPathToRegistry(appFolderPath);
@@ -94,7 +94,7 @@ namespace PelraRa.Main
         }
         private void UpdatePlayButtonState(bool isRunning)
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 if (isRunning) 
                 {
@@ -106,7 +106,7 @@ namespace PelraRa.Main
                     {
                         GameState = "ОБНОВИТЬ";
                     }
-                    else if (IsUpdated) 
+                    else
                     { 
                         GameState = "ИГРАТЬ"; 
                     }
@@ -280,7 +280,7 @@ namespace PelraRa.Main
                 return;
 
             string appFolderPath = PatchRegedit.LoadFolderPathFromRegistry();
-            string filePath = System.IO.Path.Combine(appFolderPath, "RustClient.exe");
+            string filePath = Path.Combine(appFolderPath, "RustClient.exe");
             if (File.Exists(filePath) && !IsUpdated) 
                 await CheckAndUpdateFilesAsync();
             else if (File.Exists(filePath) && IsUpdated)
@@ -459,7 +459,7 @@ namespace PelraRa.Main
                     using (WebClient launcherClient = new WebClient())
                         await launcherClient.DownloadFileTaskAsync(launcherUri, tempFilePath);
 
-                    System.Windows.MessageBox.Show($"Файл загружен успешно. Завершение процесса...");
+                    MessageBox.Show("Файл загружен успешно. Завершение процесса...");
 
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = "cmd.exe";
@@ -468,7 +468,7 @@ namespace PelraRa.Main
                     psi.UseShellExecute = false;
                     Process.Start(psi);
 
-                    KillProcess($"{launcherName}");
+                    KillProcess(launcherName);
                 }
                 catch (Exception ex)
                 {

@@ -95,8 +95,7 @@ namespace PelraRa.Main.PageMD
             {
                 using (WebClient client = new WebClient())
                 {
-                    Dictionary<string, Server> servers = JsonConvert.DeserializeObject<Dictionary<string, Server>>(client.DownloadString(url));
-                    return servers;
+                    return JsonConvert.DeserializeObject<Dictionary<string, Server>>(client.DownloadString(url));
                 }
             }
             catch (Exception ex)
@@ -112,8 +111,7 @@ namespace PelraRa.Main.PageMD
             {
                 string url = ConfigurationManager.AppSettings["FileServer"] + "client/manifest.json";
                 string json = await httpClient.GetStringAsync(url);
-                var manifestData = JsonConvert.DeserializeObject<Dictionary<string, FileData>>(json);
-                return manifestData;
+                return JsonConvert.DeserializeObject<Dictionary<string, FileData>>(json);
             }
         }
         public static async Task<string> CalculateMD5(string filePath)
@@ -140,9 +138,8 @@ namespace PelraRa.Main.PageMD
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value is bool)
+            if (value is bool isVisible)
             {
-                bool isVisible = (bool)value;
                 return isVisible ? Visibility.Visible : Visibility.Hidden;
             }
             return Visibility.Hidden;
