@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using PelraRa.Main.PageMD;
 using PelraRa.Main.PageVM;
@@ -14,8 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;

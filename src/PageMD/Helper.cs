@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using PelraRa.Main.PageVM;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;

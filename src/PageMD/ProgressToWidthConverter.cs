@@ -1,7 +1,4 @@
-using PelraRa.Main.PageVM;
 using System;
-using System.Net.Http;
-using System.Windows;
 using System.Windows.Data;
 
 namespace PelraRa.Main.PageMD

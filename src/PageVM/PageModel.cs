@@ -1,5 +1,3 @@
-using PelraRa.Main.PageVM;
-
 namespace PelraRa.Main.PageVM
 {
     public class Server
